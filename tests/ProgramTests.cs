@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Text;
 using Xunit;
 
 namespace BelviTo.Tests
@@ -45,7 +44,7 @@ namespace BelviTo.Tests
 
         static string Read(ZipArchive zip, string name)
         {
-            using (var reader = new StreamReader(zip.GetEntry(name).Open(), Encoding.UTF8))
+            using (var reader = new StreamReader(zip.GetEntry(name).Open()))
             {
                 return reader.ReadToEnd();
             }
