@@ -92,7 +92,7 @@ namespace BelviTo
                     try
                     {
                         using (var doc = new XpsDocument(package,
-                            System.IO.Packaging.CompressionOption.NotCompressed,
+                            CompressionOption.NotCompressed,
                             uri.AbsoluteUri))
                         {
                             var sequence = doc.GetFixedDocumentSequence();
