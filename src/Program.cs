@@ -41,7 +41,7 @@ namespace BelviTo
             _logging = File.Exists(Path.Combine(AppContext.BaseDirectory,
                 "BelviTo.exe.log"));
             // An attach parent process ID of -1 attaches to the console of the parent process, so
-            // output from this Windows Forms executable reaches the launching shell.
+            // output from this WinExe, which has no console of its own, reaches the launching shell.
             if (_logging)
                 AttachConsole(-1);
 
